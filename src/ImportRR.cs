@@ -857,13 +857,12 @@ namespace IpPbxImportRR
           templatename = Path.Combine(templatename, IpPbxImportRR.Properties.Settings.Default.TemplateExcelFile);
           if (string.Compare(Path.GetExtension(this.CmdLineFileToProcess), ".xlsx", StringComparison.OrdinalIgnoreCase) == 0)
           {
-              // Upper-casing the whole path before replacing makes the match case-insensitive; the
-              // resulting path is used in upper case, which Windows file names tolerate.
-              templatename = templatename.ToUpperInvariant().Replace(".XLS", ".XLSX");
+              // Only the extension is swapped; the rest of the path keeps its case.
+              templatename = Path.ChangeExtension(templatename, ".xlsx");
           }
           if (string.Compare(Path.GetExtension(this.CmdLineFileToProcess), ".csv", StringComparison.OrdinalIgnoreCase) == 0)
           {
-              templatename = templatename.ToUpperInvariant().Replace(".XLS", ".CSV");
+              templatename = Path.ChangeExtension(templatename, ".csv");
           }
 
           ts.TraceInformation("Using template: {0} to create {1}", templatename, this.CmdLineFileToProcess);
