@@ -120,17 +120,17 @@ namespace System.Data.OleDb
             }
 
             char delimiter;
-            string[] lines = File.ReadAllLines(Path.Combine(this.DataSource, table));
             bool hasHeader = this.TextFormat(table, out delimiter);
-            int width = lines.Length == 0 ? 0 : SplitLine(lines[0], delimiter).Count;
+            List<List<string>> lines = File.ReadAllLines(Path.Combine(this.DataSource, table)).Select(line => SplitLine(line, delimiter)).ToList();
+            int width = lines.Count == 0 ? 0 : lines[0].Count;
             for (int c = 0; c < width; c++)
             {
-                result.Columns.Add(hasHeader ? SplitLine(lines[0], delimiter)[c] : "F" + (c + 1));
+                result.Columns.Add(hasHeader ? lines[0][c] : "F" + (c + 1));
             }
 
-            foreach (string line in lines.Skip(hasHeader ? 1 : 0))
+            foreach (List<string> fields in lines.Skip(hasHeader ? 1 : 0))
             {
-                AddRow(result, SplitLine(line, delimiter).Take(width).ToArray());
+                AddRow(result, fields.Take(width).ToArray());
             }
 
             return result;

@@ -8,7 +8,6 @@ namespace SWConfigDataClientLib
     using System.Collections;
     using System.Collections.Generic;
     using System.IO;
-    using System.Linq;
     using System.Xml.Serialization;
 
     using SWConfigDataClientLib.Proxies;
@@ -340,9 +339,10 @@ namespace SWConfigDataClientLib.Proxies.PortBundle
         public void AddRoutedNumbers(RoutedNumberEntryCollection entries)
         {
             CdsStore store = this.manager.Store;
+            int id = store.RoutedNumbers.Select(e => e.RoutedNumbersEntryID).DefaultIfEmpty(0).Max();
             foreach (RoutedNumberEntry entry in entries)
             {
-                entry.RoutedNumbersEntryID = store.RoutedNumbers.Select(e => e.RoutedNumbersEntryID).DefaultIfEmpty(0).Max() + 1;
+                entry.RoutedNumbersEntryID = ++id;
                 store.RoutedNumbers.Add(entry);
             }
 
