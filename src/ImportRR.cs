@@ -272,15 +272,15 @@ namespace IpPbxImportRR
               content = schemaFile.ReadToEnd();
           }
 
-          // Replaces the text between the first '[' and the last ']' with the file name, so the
-          // driver applies the column definitions to this file.
+          // Replaces the text between the first '[' and the last ']' with the bare file name, the
+          // table name the driver looks for, so it applies the column definitions to this file.
           content = System.Text.RegularExpressions.Regex.Replace(
               content,
               @"(\[).+(\])", 
-              "$1" + filename + "$2");
+              "${1}" + Path.GetFileName(filename).Replace("$", "$$") + "${2}");
           content = content.Replace(
               "RoutingTableTemplate.csv",
-              filename);
+              Path.GetFileName(filename));
 
           using (StreamWriter schemaFile = new StreamWriter(schemafilename, false, Encoding.ASCII))
           {

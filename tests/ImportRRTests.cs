@@ -96,6 +96,17 @@ namespace IpPbxImportRR.Tests
                 Describe(records[1]));
         }
 
+        [Fact]
+        public void ImportOfCsvGivenWithItsFolderUsesItsSectionOfSchemaIni()
+        {
+            File.WriteAllText(Path.Combine(this.folder, "Schema.ini"), "[RoutingTableTemplate.csv]\r\nColNameHeader=True\r\nFormat=Delimited(;)\r\n");
+            string file = Path.Combine(this.folder, "2024.csv");
+            File.WriteAllLines(file, new[] { Header.Replace(',', ';'), ";SIP Provider;0041.*;;;1;;;;;;;;;1;;;;;;" });
+
+            Assert.Equal(0, this.Run("/import", "/file", file).Code);
+            Assert.Single(this.Records("ImportRR"));
+        }
+
         [Theory]
         [InlineData("routes.csv")]
         [InlineData("routes.xls")]
