@@ -606,9 +606,9 @@ namespace IpPbxImportRR
 
     private RoutedNumberEntry FillRoutingRecordObject(RoutingRecordsDS.RoutingRecordsRow row)
     {
-      // The trunk group name is upper-cased before lookup; a row whose trunk group is unknown
-      // yields null and is skipped rather than failing the import.
-      int bundleID = this.cdsTools.LookupTrunkGroupID(row.TrunkGroup.ToUpperInvariant());
+      // The trunk group name is upper-cased before lookup; a row whose trunk group is empty or
+      // unknown yields null and is skipped rather than failing the import.
+      int bundleID = row.TrunkGroup == null ? 0 : this.cdsTools.LookupTrunkGroupID(row.TrunkGroup.ToUpperInvariant());
       if (bundleID == 0)
       {
           ts.TraceEvent(TraceEventType.Warning, 0, "Trunk group '{0}' not found, skipping record", row.TrunkGroup);

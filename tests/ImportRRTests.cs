@@ -78,9 +78,11 @@ namespace IpPbxImportRR.Tests
             string output = this.Import(
                 ",sip provider,0041.*,0,100,1,0,2,0791234567,,sales team,HEAD OFFICE,08:30,17:00,1,,1,,,,",
                 ",Unknown Trunk,0049.*,0,100,1,0,2,,,,,,,1,,,,,,",
+                ",,0049.*,0,100,1,0,2,,,,,,,1,,,,,,",
                 ",ISDN MAIN,\"1,2\",,high,0,1,,,nobody,support,nowhere,,,,,,,,1,");
 
             Assert.Contains("Trunk group 'Unknown Trunk' not found, skipping record", output);
+            Assert.Contains("Trunk group '' not found, skipping record", output);
             Assert.Contains("Priority has invalid format, use default 500", output);
             Assert.Contains("SourceUser 'nobody' not found, value ignored.", output);
             Assert.Contains("SourceLocation 'nowhere' not found, value ignored.", output);
