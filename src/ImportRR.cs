@@ -706,7 +706,7 @@ namespace IpPbxImportRR
       
       ts.TraceInformation("Importing {0}", this.CmdLineFileToProcess);
 
-      // The connection is disposed on exit from this block, but an exception other than a
+      // The connection is disposed on exit from this block, but an exception other than a first
       // concurrency conflict propagates without calling DisconnectFromCDS.
       using (OleDbConnection conn = GetConnection(this.CmdLineFileToProcess))
       {
@@ -728,9 +728,13 @@ namespace IpPbxImportRR
           ts.TraceInformation("Importing {0} routing records.", rrds.RoutingRecords.Count);
 
           // Two passes at most: the first attempt plus one retry after a concurrency conflict.
-          // Success sets this to 0 to leave the loop; a second conflict decrements it to 0 and the
-          // method still returns 0.
+          // Success sets this to 0 to leave the loop; a second conflict is not caught and fails
+          // the import.
           int serverRetries = 2;
+
+          // Rows before this index are stored already, so a retry without /replace (which would
+          // remove them first) does not add them twice.
+          int rowsSent = 0;
           do
           {
             try
@@ -779,7 +783,7 @@ namespace IpPbxImportRR
               ts.TraceInformation("Adding new records.");
               RoutedNumberEntryCollection collection = new RoutedNumberEntryCollection();
 
-              for (int i = 0; i < rrds.RoutingRecords.Count; i++)
+              for (int i = this.CmdLineReplace ? 0 : rowsSent; i < rrds.RoutingRecords.Count; i++)
               {
                   RoutingRecordsDS.RoutingRecordsRow row = (RoutingRecordsDS.RoutingRecordsRow)rrds.RoutingRecords.Rows[i];
                                     
@@ -804,6 +808,7 @@ namespace IpPbxImportRR
                     ts.TraceInformation("Updating database.");
                     tge.AddRoutedNumbers(collection);
                     collection.Clear();
+                    rowsSent = i + 1;
                   }
               }
 
@@ -817,7 +822,7 @@ namespace IpPbxImportRR
 
               serverRetries = 0;
             }
-            catch (SDBConcurrencyException cx)
+            catch (SDBConcurrencyException cx) when (serverRetries > 1)
             {
                 ts.TraceEvent(TraceEventType.Warning, 0, "CDS concurrency exception, trying once more. Details: {0}", cx.MessageSummary);
                 serverRetries--;
