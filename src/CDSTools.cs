@@ -193,7 +193,10 @@ namespace IpPbxImportRR
                 this.libManager.AuthenticationMode = SProxyObject.AuthenticationMode.Anonymous;
             }
 
-            this.libManager.BaseProtocol = SProxyObject.BaseProtocol.HTTP;
+            // Credentials go only over an encrypted connection.
+            this.libManager.BaseProtocol = this.libManager.AuthenticationMode == SProxyObject.AuthenticationMode.Basic
+                ? SProxyObject.BaseProtocol.HTTPS
+                : SProxyObject.BaseProtocol.HTTP;
 
             // Only null falls back to the local address; an empty string is passed through as the
             // base URL.
@@ -280,6 +283,7 @@ namespace IpPbxImportRR
 
             if (this.libManager != null)
             {
+                this.libManager.Dispose();
                 this.libManager = null;
             }
 

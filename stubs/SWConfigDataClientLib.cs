@@ -158,7 +158,8 @@ namespace SWConfigDataClientLib.Proxies
 
         public enum BaseProtocol
         {
-            HTTP
+            HTTP,
+            HTTPS
         }
     }
 }
