@@ -127,7 +127,6 @@ namespace IpPbxImportRR
                     this.groupNames = null;
                     this.locationIDs = null;
                     this.locationNames = null;
-                    this.trunkGroupEnum = null;
                     // LibManager may still be null if ConnectToCDS never ran.
                     if (this.libManager != null)
                     {

@@ -232,7 +232,7 @@ namespace IpPbxImportRR
 
       if (string.Compare(Path.GetExtension(filename), ".xls", StringComparison.OrdinalIgnoreCase) == 0)
       {
-          sb.Append("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + filename);
+          sb.Append("Provider=Microsoft.Jet.OLEDB.4.0");
           sb.Append(";Data Source=" + filename);
           sb.Append(";Extended Properties=");
           // Char 34 is a double quote, needed because Extended Properties holds several
@@ -256,7 +256,7 @@ namespace IpPbxImportRR
           // The text driver treats the directory as the database and each file in it as a table,
           // so Data Source is the folder.
           string path = Path.GetDirectoryName(Path.GetFullPath(filename));
-          sb.Append("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path);
+          sb.Append("Provider=Microsoft.Jet.OLEDB.4.0");
           sb.Append(";Data Source=" + path);
           sb.Append(";Extended Properties=");
           sb.Append(Convert.ToChar(34));
