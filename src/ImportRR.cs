@@ -585,14 +585,14 @@ namespace IpPbxImportRR
             return 0;
         }
 
-        int i = lookup(sourceValue);
-        if (i == 0)
+        int id = lookup(sourceValue);
+        if (id == 0)
         {
             ts.TraceEvent(TraceEventType.Warning, 0, "{0} '{1}' not found, value ignored.", valueName, sourceValue);
             return 0;
         }
 
-        return i;
+        return id;
     }
 
     /// <summary>
@@ -750,17 +750,17 @@ namespace IpPbxImportRR
                 // Only records whose description matches 'ImportRR' are removed, which is the
                 // description every imported record receives, so hand-made records survive a
                 // replace.
-                SIntList l = tge.GetRoutedNumbersIDsByDescription("ImportRR");
+                SIntList importedIDs = tge.GetRoutedNumbersIDsByDescription("ImportRR");
                 
-                ts.TraceInformation("Removing all {0} existing records with description 'ImportRR*'.", l.Count);
+                ts.TraceInformation("Removing all {0} existing records with description 'ImportRR*'.", importedIDs.Count);
 
                 // The capacity comes from the raw switch value, which may be 0 when no chunk size
                 // was given; the list still grows as needed, and batching follows chunkSize.
                 SIntList chunkList = new SIntList(this.cmdLineChunkSize);
 
-                for (int i = 0; i < l.Count; i++)
+                for (int i = 0; i < importedIDs.Count; i++)
                 {
-                    chunkList.Add(l[i]);
+                    chunkList.Add(importedIDs[i]);
                     // Deletes are flushed whenever the pending list reaches a multiple of
                     // chunkSize; with 2500 IDs and chunkSize 1000 this sends 1000, 1000, then the
                     // remaining 500 after the loop.
